@@ -1,3 +1,5 @@
+using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.DependencyInjection;
@@ -8,6 +10,84 @@ using Garrobex.Tunnel.Core;
 
 internal class Program
 {
+    internal static async Task<int> Main(string[] args)
+    {
+        if (args.Length == 0) return Usage();
+        var config = AgentConfig.Load();
+        var api = new MachineApiClient(config);
+        using var stop = new CancellationTokenSource();
+        var index = 0;
+        try
+        {
+            switch (args[0])
+            {
+                case "status": await WriteStatusAsync(config, api); return 0;
+                case "register":
+                    if (config.Identity is { } existing)
+                    {
+                        Console.WriteLine($"Maquina ja registrada com o codigo {existing.DisplayCode}. A identidade existente foi preservada.");
+                        return 0;
+                    }
+                    var request = new RegisterMachineRequest(Environment.MachineName, Environment.OSVersion.Platform.ToString(),
+                        typeof(Program).Assembly.GetName().Version?.ToString() ?? "");
+                    var registered = await api.RegisterAsync(request);
+                    config.Identity = new(registered.MachineId, registered.MachineSecret, registered.DisplayCode, request.Name, request.Platform, request.Version);
+                    config.Save();
+                    Console.WriteLine("Registrado. Codigo: " + registered.DisplayCode);
+                    return 0;
+                case "enroll": await EnrollTunnelAsync(config, args[1..]); return 0;
+                case "id": Console.WriteLine(config.Identity?.DisplayCode ?? throw new InvalidOperationException("Maquina nao registrada. Use register.")); return 0;
+                case "connect" or "headless":
+                    // A person is at the terminal: untrusted requests are asked there, and Ctrl+C ends the session.
+                    var agent = new TunnelAgent(config, new ConsoleAuthorizationPrompt(), Console.Out);
+                    Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
+                    await (args[0] == "headless" ? agent.RunIncomingOnlyAsync(stop.Token) : agent.ConnectAsync(NextValue(args, ref index, "connect"), stop.Token));
+                    return 0;
+                case "serve":
+                    await Host.CreateDefaultBuilder().ConfigureServices(services => services.AddSingleton(config).AddHostedService<AgentWorker>()).Build().RunAsync();
+                    return 0;
+                case "service":
+                    if (args.Length != 3 || args[1] != "--config-file" || !Path.IsPathFullyQualified(args[2]))
+                        throw new ArgumentException("Informe --config-file com um caminho absoluto.");
+                    if (!OperatingSystem.IsWindows())
+                    {
+                        Console.Error.WriteLine("O comando service requer Windows.");
+                        return 2;
+                    }
+                    // The worker loads its config with no argument, so the default path must point at the file first.
+                    AgentConfig.DefaultPath = args[2];
+                    await Host.CreateDefaultBuilder().UseWindowsService().ConfigureServices(services => services.AddHostedService<InstalledServiceWorker>()).Build().RunAsync();
+                    return 0;
+                case "trusted": await WriteTrustedAsync(api); return 0;
+                case "revoke":
+                    var machineId = NextValue(args, ref index, "revoke");
+                    await api.RevokeTrustedAsync(Guid.TryParse(machineId, out var id) ? id : throw new ArgumentException("MachineId invalido: " + machineId));
+                    Console.WriteLine("Confianca revogada.");
+                    return 0;
+                case "audit": await WriteAuditAsync(api); return 0;
+                case "config": return Configure(config, args[1..]);
+                case "reset-identity":
+                    config.Identity = null;
+                    config.Save();
+                    Console.WriteLine("Identidade local removida.");
+                    return 0;
+                case "self-revoke":
+                    await api.RevokeSelfAsync();
+                    config.Identity = null;
+                    config.Save();
+                    Console.WriteLine("Identidade revogada no servidor e removida localmente.");
+                    return 0;
+                default: return Usage("Comando desconhecido: " + args[0]);
+            }
+        }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested) { return 0; }
+        catch (Exception exception) when (exception is ArgumentException or FormatException or InvalidOperationException or
+            HttpRequestException or WebSocketException or SocketException)
+        {
+            Console.Error.WriteLine(exception.Message);
+            return 1;
+        }
+    }
     internal static async Task WriteStatusAsync(AgentConfig config, MachineApiClient api)
     {
         // Without an identity only the server URL is shown and the server is not contacted.

@@ -53,3 +53,13 @@ public sealed record TrustedMachineResponse(
     DateTimeOffset TrustedAt,
     bool Online,
     DateTimeOffset? LastSeen);
+
+/// <summary>
+/// One thing the server recorded for a machine: register, allowed, denied or revoked.
+/// </summary>
+public sealed record AuditEventResponse(
+    DateTimeOffset OccurredAt,
+    string EventType,
+    string? ActorDisplayCode,
+    string? TargetDisplayCode,
+    string? Details);

@@ -1,6 +1,7 @@
 using System;
 using System.Buffers;
 using System.Buffers.Binary;
+using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -73,4 +74,35 @@ public sealed record TunnelMessage
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore]
     public byte[]? BinaryData { get; init; }
+}
+
+/// <summary>
+/// One TunnelMessage per WebSocket text frame; sends are serialised since a WebSocket takes one
+/// send at a time.
+/// </summary>
+public sealed class TunnelConnection(WebSocket socket)
+{
+    readonly SemaphoreSlim _send = new(1, 1);
+
+    public async Task SendAsync(TunnelMessage message, CancellationToken token = default)
+    {
+        await _send.WaitAsync(token);
+        try { await socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message), WebSocketMessageType.Text, true, token); }
+        finally { _send.Release(); }
+    }
+
+    /// <summary>
+    /// Null once the other side closed the socket.
+    /// </summary>
+    public async Task<TunnelMessage?> ReceiveAsync(CancellationToken token = default)
+    {
+        var buffer = new ArrayBufferWriter<byte>();
+        while (true)
+        {
+            var result = await socket.ReceiveAsync(buffer.GetMemory(16384), token);
+            if (result.MessageType == WebSocketMessageType.Close) return null;
+            buffer.Advance(result.Count);
+            if (result.EndOfMessage) return JsonSerializer.Deserialize<TunnelMessage>(buffer.WrittenSpan);
+        }
+    }
 }

@@ -381,7 +381,7 @@ public sealed class InstalledServiceWorker : BackgroundService, IAuthorizationPr
         // After two minutes without a decision the request counts as denied. The finally removes
         // the entry on every path, including cancellation.
         try { return await decision.Task.WaitAsync(TimeSpan.FromMinutes(2), token); }
-        catch (TimeoutException) { return false; }
+        catch (System.TimeoutException) { return false; }
         finally { _approvals.TryRemove(view.Id, out _); }
     }
 }
