@@ -75,8 +75,9 @@ public static class StubServer
             machine.Code, machine.Info.Name, machine.Info.Platform, machine.Info.Version, machine.CreatedAt, machine.LastSeen, machine.Session is not null))));
         app.MapGet("/api/machines/me/trusted", (HttpContext context) => Authorized(context, machine => Results.Ok(trust
             .Where(entry => entry.Key.Truster == machine.Id && machines.ContainsKey(entry.Key.Trusted))
-            .Select(entry => machines[entry.Key.Trusted] is var peer ? new TrustedMachineResponse(peer.Id, peer.Code, peer.Info.Name,
-                peer.Info.Platform, entry.Value, peer.Session is not null, peer.LastSeen) : null).ToList())));
+            .Select(entry => (Peer: machines[entry.Key.Trusted], TrustedAt: entry.Value))
+            .Select(entry => new TrustedMachineResponse(entry.Peer.Id, entry.Peer.Code, entry.Peer.Info.Name, entry.Peer.Info.Platform,
+                entry.TrustedAt, entry.Peer.Session is not null, entry.Peer.LastSeen)).ToList())));
         app.MapDelete("/api/machines/me/trusted/{id:guid}", (HttpContext context, Guid id) => Authorized(context, machine =>
         {
             if (!trust.Remove((machine.Id, id))) return Results.NotFound();
@@ -170,6 +171,13 @@ public static class StubServer
             return session;
         }
 
+        // A peer that went away must not end the session of the one that wrote to it.
+        async Task SendAsync(Session to, TunnelMessage message)
+        {
+            try { await to.Tunnel.SendAsync(message); }
+            catch (Exception exception) when (exception is WebSocketException or ObjectDisposedException) { }
+        }
+
         async Task RelayAsync(Session from, TunnelMessage message)
         {
             if (message.Type == ConnectRequest && message.RequestId is { } requested)
@@ -183,11 +191,11 @@ public static class StubServer
                 }
                 if (target is null || target == from || !links.TryAdd(requested, new(from, target)))
                 {
-                    await from.Tunnel.SendAsync(new() { Type = Error, RequestId = requested, ErrorCode = "UNAVAILABLE",
+                    await SendAsync(from, new() { Type = Error, RequestId = requested, ErrorCode = "UNAVAILABLE",
                         Message = $"Computador {message.TargetCode} desconhecido ou offline." });
                     return;
                 }
-                await target.Tunnel.SendAsync(new() { Type = ConnectRequest, RequestId = requested, SourceCode = from.Machine.Code,
+                await SendAsync(target, new() { Type = ConnectRequest, RequestId = requested, SourceCode = from.Machine.Code,
                     MachineId = from.Machine.Id, Trust = trusted, DeviceFingerprint = from.Fingerprint });
                 return;
             }
@@ -196,7 +204,7 @@ public static class StubServer
             switch (message.Type)
             {
                 case AuthorizationRequired when answering:
-                    await link.Source.Tunnel.SendAsync(message);
+                    await SendAsync(link.Source, message);
                     break;
                 case Allow when answering:
                     lock (gate)
@@ -205,16 +213,16 @@ public static class StubServer
                         if (message.Trust) trust[(link.Target.Machine.Id, link.Source.Machine.Id)] = DateTimeOffset.UtcNow;
                         Audit(link.Source.Machine, link.Target.Machine, "allowed", message.Trust ? "confianca registrada" : null);
                     }
-                    await link.Source.Tunnel.SendAsync(new() { Type = Connected, RequestId = id, DisplayCode = link.Target.Machine.Code });
-                    await link.Target.Tunnel.SendAsync(new() { Type = Connected, RequestId = id, DisplayCode = link.Source.Machine.Code });
+                    await SendAsync(link.Source, new() { Type = Connected, RequestId = id, DisplayCode = link.Target.Machine.Code });
+                    await SendAsync(link.Target, new() { Type = Connected, RequestId = id, DisplayCode = link.Source.Machine.Code });
                     break;
                 case Error when answering:
                     links.TryRemove(id, out _);
                     lock (gate) Audit(link.Source.Machine, link.Target.Machine, "denied", message.ErrorCode);
-                    await link.Source.Tunnel.SendAsync(message);
+                    await SendAsync(link.Source, message);
                     break;
                 case OpenStream or Data or CloseStream when link.Connected:
-                    await (from == link.Source ? link.Target : link.Source).Tunnel.SendAsync(message);
+                    await SendAsync(from == link.Source ? link.Target : link.Source, message);
                     break;
             }
         }
@@ -244,15 +252,9 @@ public static class StubServer
                 session.Machine.LastSeen = DateTimeOffset.UtcNow;
             }
             foreach (var (id, link) in links.Where(entry => entry.Value.Source == session || entry.Value.Target == session))
-            {
-                if (!links.TryRemove(id, out _)) continue;
-                try
-                {
-                    await (link.Source == session ? link.Target : link.Source).Tunnel.SendAsync(new() { Type = Error, RequestId = id,
+                if (links.TryRemove(id, out _))
+                    await SendAsync(link.Source == session ? link.Target : link.Source, new() { Type = Error, RequestId = id,
                         ErrorCode = "PEER_GONE", Message = "O outro computador desconectou." });
-                }
-                catch (Exception exception) when (exception is WebSocketException or ObjectDisposedException) { }
-            }
         });
         return app;
     }

@@ -57,6 +57,45 @@ public abstract class Harness : IAsyncLifetime
         return AgentConfig.Load();
     }
 
+    /// <summary>
+    /// Runs an agent until it reports the given state; a run that fails first throws its error.
+    /// </summary>
+    protected static async Task<Task> StartAsync(TunnelAgent agent, Func<TunnelAgent, Task> run, string state)
+    {
+        var reached = new TaskCompletionSource();
+        agent.StatusChanged += (_, e) => { if (e.Status.State == state) reached.TrySetResult(); };
+        var running = run(agent);
+        await Task.WhenAny(reached.Task, running).WaitAsync(TimeSpan.FromSeconds(30));
+        if (running.IsCompleted) await running;
+        return running;
+    }
+
+    /// <summary>
+    /// Sends random bytes through the local port and checks that the echo brings them back.
+    /// </summary>
+    protected static async Task EchoAsync(int port, int size)
+    {
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, port);
+        var sent = System.Security.Cryptography.RandomNumberGenerator.GetBytes(size);
+        var writing = client.GetStream().WriteAsync(sent).AsTask();
+        var received = new byte[size];
+        await client.GetStream().ReadExactlyAsync(received).AsTask().WaitAsync(TimeSpan.FromSeconds(30));
+        await writing;
+        Assert.Equal(sent, received);
+    }
+
+    protected sealed class Answer(bool allow) : IAuthorizationPrompt
+    {
+        public readonly List<string?> Asked = [];
+        public Task<bool> ConfirmAsync(string code, CancellationToken token) { Asked.Add(code); return Task.FromResult(allow); }
+        public Task<bool> ConfirmPeerAsync(string local, string? localFingerprint, string peer, string? peerFingerprint, CancellationToken token)
+        {
+            Asked.Add(peerFingerprint);
+            return Task.FromResult(allow);
+        }
+    }
+
     protected static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
