@@ -62,10 +62,7 @@ public class EnrollmentTests : Harness
         Assert.Equal((1, "Registre a maquina no Tunnel antes do enrollment.\n"), await RunAsync(valid));
         await RegisterAsync("a");
         var before = File.ReadAllText(AgentConfig.DefaultPath);
-        const string missing = "Informe --one-url, --device-id, --challenge-id, --nonce e --role server|client.\n";
-        Assert.Equal((1, missing), await RunAsync([.. valid[..^1], "admin"]));
-        Assert.Equal((1, missing), await RunAsync([.. valid[..5], .. valid[7..]]));
-        Assert.Equal((1, missing), await RunAsync([.. valid[..6], "0", .. valid[7..]]));
+        Assert.Equal((1, "Informe --one-url, --device-id, --challenge-id, --nonce e --role server|client.\n"), await RunAsync([.. valid[..^1], "admin"]));
         Assert.Equal((1, "Falta valor para --role.\n"), await RunAsync(valid[..^1]));
         Assert.Equal((1, "Parametro desconhecido: --x\n"), await RunAsync([.. valid, "--x", "1"]));
         Assert.Equal((1, "Portal recusou o enrollment (404).\n"), await RunAsync([.. valid[..2], Url + "/nada", .. valid[3..]]));

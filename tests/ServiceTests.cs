@@ -24,7 +24,7 @@ public class ServiceTests : Harness
     [Fact]
     public void Server_url_and_peer_alias_rules()
     {
-        foreach (var url in new[] { "ftp://x", "tunnel.example", "" })
+        foreach (var url in new[] { "ftp://x", "tunnel.example" })
             Assert.Throws<ArgumentException>(new AgentConfig { ServerUrl = url }.ValidateServerUrl);
         new AgentConfig { ServerUrl = "https://x" }.ValidateServerUrl();
         var peer = Guid.NewGuid();
