@@ -80,7 +80,7 @@ public sealed class TunnelAgent(AgentConfig config, IAuthorizationPrompt prompt,
             }, token);
             while (await tunnel.ReceiveAsync(stop.Token) is { } message)
             {
-                var key = (message.RequestId ?? Guid.Empty, message.StreamId);
+                (Guid Request, long Stream) key = (message.RequestId ?? Guid.Empty, message.StreamId);
                 switch (message.Type)
                 {
                     case DeviceChallenge when certificate is not null:
@@ -109,7 +109,7 @@ public sealed class TunnelAgent(AgentConfig config, IAuthorizationPrompt prompt,
                         }
                         else Report("connected", $"{message.DisplayCode} conectado.", message.DisplayCode);
                         break;
-                    case OpenStream when _peers.ContainsKey(key.Item1):
+                    case OpenStream when _peers.ContainsKey(key.Request):
                         Open(key, ConnectLocalAsync(stop.Token), stop.Token);
                         break;
                     case Data when _streams.TryGetValue(key, out var client):
