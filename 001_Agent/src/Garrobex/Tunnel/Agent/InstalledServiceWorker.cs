@@ -361,7 +361,7 @@ public sealed class InstalledServiceWorker : BackgroundService, IAuthorizationPr
             if (_approvals.TryRemove(key, out var pending)) pending.Decision.TrySetResult(false);
         // Waits at most 8 seconds for the run to finish. A run that outlives this keeps _run
         // incomplete, and StartAgent then refuses to start.
-        try { await _run.WaitAsync(TimeSpan.FromSeconds(8)); } catch (OperationCanceledException) { }
+        try { await _run.WaitAsync(TimeSpan.FromSeconds(8)); } catch (OperationCanceledException) { } catch (System.TimeoutException) { }
     }
 
     public Task<bool> ConfirmAsync(string code, CancellationToken token) =>
