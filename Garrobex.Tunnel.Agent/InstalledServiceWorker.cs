@@ -4,7 +4,6 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
-using System.ServiceProcess;
 using Microsoft.Extensions.Hosting;
 using Garrobex.Tunnel.Agent.Core;
 using Garrobex.Tunnel.Core;
@@ -361,7 +360,7 @@ public sealed class InstalledServiceWorker : BackgroundService, IAuthorizationPr
             if (_approvals.TryRemove(key, out var pending)) pending.Decision.TrySetResult(false);
         // Waits at most 8 seconds for the run to finish. A run that outlives this keeps _run
         // incomplete, and StartAgent then refuses to start.
-        try { await _run.WaitAsync(TimeSpan.FromSeconds(8)); } catch (OperationCanceledException) { } catch (System.TimeoutException) { }
+        try { await _run.WaitAsync(TimeSpan.FromSeconds(8)); } catch (OperationCanceledException) { } catch (TimeoutException) { }
     }
 
     public Task<bool> ConfirmAsync(string code, CancellationToken token) =>
@@ -381,7 +380,7 @@ public sealed class InstalledServiceWorker : BackgroundService, IAuthorizationPr
         // After two minutes without a decision the request counts as denied. The finally removes
         // the entry on every path, including cancellation.
         try { return await decision.Task.WaitAsync(TimeSpan.FromMinutes(2), token); }
-        catch (System.TimeoutException) { return false; }
+        catch (TimeoutException) { return false; }
         finally { _approvals.TryRemove(view.Id, out _); }
     }
 }

@@ -1,9 +1,7 @@
 using System.Net.Sockets;
 using System.Net.WebSockets;
-using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting.WindowsServices;
 using Garrobex.Tunnel.Agent;
 using Garrobex.Tunnel.Agent.Core;
 using Garrobex.Tunnel.Core;

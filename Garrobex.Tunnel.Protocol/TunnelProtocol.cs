@@ -1,10 +1,5 @@
-using System;
 using System.Buffers;
-using System.Buffers.Binary;
 using System.Net.WebSockets;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace Garrobex.Tunnel.Protocol;
