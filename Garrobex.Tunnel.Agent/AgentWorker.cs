@@ -16,7 +16,6 @@ public sealed class AgentWorker : BackgroundService
     {
         // Runs only the incoming side, with a prompt that denies authorization requests since no
         // user is present in the service.
-        var runtime = new TunnelAgent(_config, new DenyAuthorizationPrompt(), null);
-        return runtime.RunIncomingOnlyAsync(stoppingToken);
+        return new TunnelAgent(_config, new DenyAuthorizationPrompt(), null).RunIncomingOnlyAsync(stoppingToken);
     }
 }

@@ -246,14 +246,12 @@ public sealed class InstalledServiceWorker : BackgroundService, IAuthorizationPr
                         TunnelEnrollmentSession session;
                         try
                         {
-                            var certificatePem = Convert.ToBase64String(certificateBytes);
                             session = await enrollmentApi.CompleteAsync(request.ChallengeId.Value, request.Nonce,
                                 EndToEndIdentity.ExportPublicKeyPem(certificate), EndToEndIdentity.SignUtf8(certificate, request.Nonce),
-                                certificatePem, token);
+                                Convert.ToBase64String(certificateBytes), token);
                         }
                         finally { CryptographicOperations.ZeroMemory(certificateBytes); }
-                        var enrolled = _config;
-                        enrolled.AuthorityPublicKeyPem = await enrollmentApi.GetSigningPublicKeyPemAsync(token);
+                        _config.AuthorityPublicKeyPem = await enrollmentApi.GetSigningPublicKeyPemAsync(token);
                         _config.ProtocolVersion = 4;
                         _config.OneTunnelDeviceId = request.TunnelDeviceId;
                         _config.OneComputerId = null;

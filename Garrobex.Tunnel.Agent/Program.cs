@@ -225,19 +225,17 @@ internal class Program
         // The certificate lives next to the loaded config file; with no loaded path, LoadOrCreate
         // receives null and picks its own location.
         using var certificate = EndToEndIdentity.LoadOrCreate(config.LoadedPath is null ? null : Path.GetDirectoryName(config.LoadedPath));
-        var one = new OneEnrollmentClient(oneUrl);
+        var enrollmentApi = new OneEnrollmentClient(oneUrl);
         var certificateBytes = certificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert);
-        string? securityKey = null;
         TunnelEnrollmentSession session;
         try
         {
-            securityKey = Convert.ToBase64String(certificateBytes);
-            session = await one.CompleteAsync(
+            session = await enrollmentApi.CompleteAsync(
                 challengeId,
                 challengeNonce,
                 EndToEndIdentity.ExportPublicKeyPem(certificate),
                 EndToEndIdentity.SignUtf8(certificate, challengeNonce),
-                securityKey);
+                Convert.ToBase64String(certificateBytes));
         }
         finally
         {
@@ -246,7 +244,7 @@ internal class Program
             System.Security.Cryptography.CryptographicOperations.ZeroMemory(certificateBytes);
         }
 
-        config.AuthorityPublicKeyPem = await one.GetSigningPublicKeyPemAsync();
+        config.AuthorityPublicKeyPem = await enrollmentApi.GetSigningPublicKeyPemAsync();
         // Config is only written after the portal accepted the signed nonce and returned its
         // signing key; a failed enrollment leaves the saved settings untouched.
         config.ProtocolVersion = 4;
